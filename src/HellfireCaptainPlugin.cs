@@ -126,12 +126,12 @@ namespace HellfireCaptain
                 var bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
 
                 var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
-                var modelTransform = modelLocator.modelTransform.gameObject;
+                var modelObject = modelLocator.modelTransform.gameObject;
 
-                var skinController = modelTransform.GetComponent<ModelSkinController>();
+                var skinController = modelObject.GetComponent<ModelSkinController>();
                 // Passing true includes inactive children, so renderers that are disabled by
                 // default can still be matched by name.
-                var renderers = modelTransform.GetComponentsInChildren<Renderer>(true);
+                var renderers = modelObject.GetComponentsInChildren<Renderer>(true);
 
                 SkinDef skin = ScriptableObject.CreateInstance<SkinDef>();
 
@@ -144,7 +144,7 @@ namespace HellfireCaptain
 
                 skin.nameToken = "GALLARIA_SKIN_HELLFIRE_CAPTAIN_NAME";
 
-                skin.rootObject = modelTransform;
+                skin.rootObject = modelObject;
 
                 TryCatchThrow("Base Skins",
                     () => skin.baseSkins = new[] { skinController.skins[0] });
