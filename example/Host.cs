@@ -33,12 +33,18 @@ public static class Host
         return body;
     }
 
+    // The materials in the bundle that the plugin loaded last.
+    public static Material[] BundledMaterials()
+    {
+        var bundle = AssetBundle.GetAllLoadedAssetBundles().Last();
+        return bundle.GetAllAssetNames().Where(n => n.EndsWith(".mat")).Select(bundle.LoadAsset<Material>).ToArray();
+    }
+
     public static void Main()
     {
         LoadPlugin(new Shader { name = "HGStandard" });
-        var bundle = AssetBundle.GetAllLoadedAssetBundles().Last();
-        foreach (var materialPath in bundle.GetAllAssetNames().Where(n => n.EndsWith(".mat")))
-            Console.WriteLine($"material {materialPath}: shader {bundle.LoadAsset<Material>(materialPath).shader?.name}");
+        foreach (var material in BundledMaterials())
+            Console.WriteLine($"material {material.name}: shader {material.shader?.name}");
 
         var language = new Language(new Dictionary<string, string> { ["SKIN_CAPTAIN_DEFAULT"] = "Default" });
         language.LoadStrings();

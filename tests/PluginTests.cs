@@ -39,8 +39,7 @@ public class PluginTests
     {
         Host.LoadPlugin(GameShader);
 
-        var bundle = AssetBundle.GetAllLoadedAssetBundles().Last();
-        var materials = bundle.GetAllAssetNames().Where(n => n.EndsWith(".mat")).Select(bundle.LoadAsset<Material>).ToArray();
+        var materials = Host.BundledMaterials();
         Assert.Equal(7, materials.Length);
         Assert.All(materials, material => Assert.Same(GameShader, material.shader));
     }
